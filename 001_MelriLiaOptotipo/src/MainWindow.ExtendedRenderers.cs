@@ -233,12 +233,11 @@ namespace MelriLia.Optotipo
                 Point a=new Point(c.X+inner*Math.Cos(rad),c.Y+inner*Math.Sin(rad));
                 Point b=new Point(c.X+outer*Math.Cos(rad),c.Y+outer*Math.Sin(rad));
                 dc.DrawLine(pen,a,b);
-                // Maps screen angle to a 0..180 axis label that runs counterclockwise from the
-                // horizontal, with 0 shown as 180. Example: deg 0 (right) gives 90 before
-                // wrapping, which is wrong for a horizontal line, so this label is offset by 90:
-                // deg 0 gives 90, deg 90 (down) gives 0 and then 180, deg 270 (up) gives (−180 mod
-                // 180) = 0 and then 180.
-                int axis=((90-deg)%180+180)%180; if(axis==0)axis=180;
+                // Maps screen angle to the minus-cylinder axis for that spoke in TABO notation (read
+                // by the examiner facing the patient): its clock hour times 30, with 0 shown as 180.
+                // Example: deg 0 (3 o'clock) gives 90, deg 90 (6 o'clock) gives 180 and deg 300
+                // (1 o'clock) gives 30.
+                int axis=((90+deg)%180+180)%180; if(axis==0)axis=180;
                 var t=new FormattedText(axis.ToString(CultureInfo.InvariantCulture)+"°",CultureInfo.GetCultureInfo("pt-BR"),FlowDirection.LeftToRight,tf,12,new SolidColorBrush(Color.FromRgb(0,169,157)));
                 double lr=outer*1.27;
                 dc.DrawText(t,new Point(c.X+lr*Math.Cos(rad)-t.Width/2,c.Y+lr*Math.Sin(rad)-t.Height/2));
