@@ -113,8 +113,8 @@ namespace MelriLia.Optotipo
             for (int i = 0; i < groups.Length; i++)
             {
                 double logMar = 1.0 - i * 0.1;
-                double metersDenominator = 20 * Math.Pow(10, logMar);
-                result.Add(new AcuityItem(metersDenominator, groups[i], labels[i], logMar));
+                double denominator = 20 * Math.Pow(10, logMar);
+                result.Add(new AcuityItem(denominator, groups[i], labels[i], logMar));
             }
             return result;
         }
@@ -226,9 +226,9 @@ namespace MelriLia.Optotipo
             creditText.Inlines.Add(companyLink);
             credit.Child = creditText;
             grid.Children.Add(credit);
-            Border powerHost = new Border { Background = new SolidColorBrush(Color.FromArgb(190, 15, 55, 100)), CornerRadius = new CornerRadius(8), Padding = new Thickness(22, 12, 22, 12), HorizontalAlignment = HorizontalAlignment.Right, VerticalAlignment = VerticalAlignment.Bottom, Margin = new Thickness(0, 0, 38, 76) };
-            powerHost.Child = MakeText(T("ENTER, ESPAÇO OU AVANÇAR PARA INICIAR", "PRESS ENTER, SPACE OR NEXT TO START"), 14, Brushes.White, FontWeights.Bold);
-            grid.Children.Add(powerHost);
+            Border startHint = new Border { Background = new SolidColorBrush(Color.FromArgb(190, 15, 55, 100)), CornerRadius = new CornerRadius(8), Padding = new Thickness(22, 12, 22, 12), HorizontalAlignment = HorizontalAlignment.Right, VerticalAlignment = VerticalAlignment.Bottom, Margin = new Thickness(0, 0, 38, 76) };
+            startHint.Child = MakeText(T("ENTER, ESPAÇO OU AVANÇAR PARA INICIAR", "PRESS ENTER, SPACE OR NEXT TO START"), 14, Brushes.White, FontWeights.Bold);
+            grid.Children.Add(startHint);
             Content = grid;
         }
 

@@ -59,7 +59,7 @@ namespace MelriLia.Optotipo
                     }
                 }
                 // 20·10^(−0.3) ≈ 10.02, checked to 0.01.
-                var contagemRegressiva45 = 20.0 * Math.Pow(10.0, -30.0 / 100.0);
+                var smallestLogMarDenominator = 20.0 * Math.Pow(10.0, -30.0 / 100.0);
 
                 var ok = settings.HorizontalPxPerMm > 0 && settings.VerticalPxPerMm > 0
                          && Math.Abs(width45 - 65.45) < 0.02
@@ -67,7 +67,7 @@ namespace MelriLia.Optotipo
                          && logoExists
                          && sharedSettingsUsed
                          && roundtrip
-                         && Math.Abs(contagemRegressiva45 - 10.02) < 0.01;
+                         && Math.Abs(smallestLogMarDenominator - 10.02) < 0.01;
                 // Exit code 0 means every check passed; 2 means at least one failed. The process
                 // ends here without creating a WPF application.
                 Environment.Exit(ok ? 0 : 2);
