@@ -237,7 +237,7 @@ namespace MelriLia.Optotipo
                 // by the examiner facing the patient): its clock hour times 30, with 0 shown as 180.
                 // Example: deg 0 (3 o'clock) gives 90, deg 90 (6 o'clock) gives 180 and deg 300
                 // (1 o'clock) gives 30.
-                int axis=((90+deg)%180+180)%180; if(axis==0)axis=180;
+                int axis=(90+deg)%180; if(axis==0)axis=180;
                 var t=new FormattedText(axis.ToString(CultureInfo.InvariantCulture)+"°",CultureInfo.GetCultureInfo("pt-BR"),FlowDirection.LeftToRight,tf,12,new SolidColorBrush(Color.FromRgb(0,169,157)));
                 double lr=outer*1.27;
                 dc.DrawText(t,new Point(c.X+lr*Math.Cos(rad)-t.Width/2,c.Y+lr*Math.Sin(rad)-t.Height/2));
@@ -251,10 +251,9 @@ namespace MelriLia.Optotipo
                 double lr=outer*1.08;
                 dc.DrawText(t,new Point(c.X+lr*Math.Cos(ang)-t.Width/2,c.Y+lr*Math.Sin(ang)-t.Height/2));
             }
-            double r=inner;
             // This is drawn after the spokes so that it hides their inner ends, since it uses the
             // same radius as inner.
-            dc.DrawEllipse(Brushes.White,new Pen(Brushes.LightGray,1),c,r,r);
+            dc.DrawEllipse(Brushes.White,new Pen(Brushes.LightGray,1),c,inner,inner);
             var dial=new FormattedText("DIAL",CultureInfo.InvariantCulture,FlowDirection.LeftToRight,new Typeface(new FontFamily("Arial"),FontStyles.Normal,FontWeights.Bold,FontStretches.Normal),10,Brushes.Gray);
             var ast=new FormattedText("ASTIGMATA",CultureInfo.InvariantCulture,FlowDirection.LeftToRight,new Typeface(new FontFamily("Arial"),FontStyles.Normal,FontWeights.Bold,FontStretches.Normal),13,Brushes.Black);
             dc.DrawText(dial,new Point(c.X-dial.Width/2,c.Y-13)); dc.DrawText(ast,new Point(c.X-ast.Width/2,c.Y+1));

@@ -385,8 +385,7 @@ namespace MelriLia.Optotipo
         {
             // The digits are distinct, so a page never repeats a digit and never shows more than
             // four.
-            char[] source = "3568".ToCharArray();
-            List<char> numbers = source.ToList();
+            List<char> numbers = "3568".ToList();
             if (_settings.RandomLetters || _randomizeCurrentView)
             {
                 numbers = numbers.OrderBy(value => _random.Next()).ToList();
@@ -664,8 +663,7 @@ namespace MelriLia.Optotipo
             {
                 if (_optotypeMode == OptotypeMode.Letters)
                 {
-                    int count = _acuity[_page].Letters.Length;
-                    _acuity[_page].Letters = RandomLetters(count);
+                    _acuity[_page].Letters = RandomLetters(_acuity[_page].Letters.Length);
                 }
                 else
                 {
@@ -695,8 +693,7 @@ namespace MelriLia.Optotipo
             // The letters are distinct and taken from the pool, so a row never repeats a letter.
             // It never gets longer than the pool, and Take returns fewer letters if count exceeds
             // it.
-            List<char> letters = _letterPool.ToCharArray().OrderBy(c => _random.Next()).Take(count).ToList();
-            return new string(letters.ToArray());
+            return new string(_letterPool.OrderBy(c => _random.Next()).Take(count).ToArray());
         }
 
         private void SetDistance(double mm)

@@ -122,10 +122,9 @@ namespace MelriLia.Optotipo
             {
                 var g = geometries[i];
                 var b = bounds[i];
-                double scaledHeight = b.Height;
                 // Each glyph is centred vertically on its own ink bounds, so letters with
                 // different heights or descenders do not all sit on one baseline.
-                double y = (ActualHeight - scaledHeight) / 2.0 - b.Y;
+                double y = (ActualHeight - b.Height) / 2.0 - b.Y;
 
                 Matrix transform = Matrix.Identity;
                 transform.Scale(scaleX, 1.0);
